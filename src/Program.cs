@@ -110,15 +110,17 @@ namespace Welletec.Pilot.Converter.FilesCopy
         {
             using (var reader = XmlReader.Create(reportFilename))
             {
-                // Moves onto the root element, so the first Read goes to its children and the root
-                // is never treated as a file.
+                // Moves onto the root element and then into its children, so the root is never
+                // treated as a file.
                 reader.MoveToContent();
+                reader.Read();
 
-                while (reader.Read())
+                while (!reader.EOF)
                 {
                     if (reader.NodeType == XmlNodeType.Element && reader.Name == "file")
                     {
-                        // ReadFrom consumes the whole element and leaves the reader after it.
+                        // ReadFrom consumes the whole element and leaves the reader on the node
+                        // after it, which the loop looks at without another Read.
                         if (XNode.ReadFrom(reader) is XElement el)
                         {
                             try
@@ -157,6 +159,10 @@ namespace Welletec.Pilot.Converter.FilesCopy
                                 Logger.Debug(el.ToString());
                             }                            
                         }
+                    }
+                    else
+                    {
+                        reader.Read();
                     }
                 }
             }
