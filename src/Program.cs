@@ -14,7 +14,7 @@ namespace Welletec.Pilot.Converter.FilesCopy
     {
         private static readonly ILog Logger = LogManager.GetLogger("Logger");
 
-        static void Main(string[] args)
+        internal static void Main(string[] args)
         {
             if (args.Length == 0)
             {
@@ -108,7 +108,7 @@ namespace Welletec.Pilot.Converter.FilesCopy
             Console.Write(sb.ToString());
         }
 
-        private static void ProcessReport(string reportFilename, string rootFileArchivePath)
+        internal static void ProcessReport(string reportFilename, string rootFileArchivePath)
         {
             using (var reader = XmlReader.Create(reportFilename))
             {
