@@ -19,6 +19,8 @@ namespace Welletec.Pilot.Converter.FilesCopy
         /// </summary>
         public void Calculate(string reportPath, Action<string> fileCalculatedAction, Action<string> failedCalculateFileAction)
         {
+            _lines.Clear();
+            _newlines.Clear();
             LoadManualReport(reportPath);
 
             foreach (var line in _lines)
